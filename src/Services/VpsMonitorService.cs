@@ -617,10 +617,7 @@ console.log(JSON.stringify(out));
             var parts = upSec[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var sec))
             {
-                var ts = TimeSpan.FromSeconds(sec);
-                snap.UptimeText = ts.TotalDays >= 1
-                    ? $"{(int)ts.TotalDays}d {ts.Hours}h"
-                    : $"{ts.Hours}h {ts.Minutes}m";
+                snap.UptimeText = FormatUptime(TimeSpan.FromSeconds(sec));
             }
         }
 
@@ -711,6 +708,17 @@ console.log(JSON.stringify(out));
             string json = paiLines[^1];
             ParsePaperlessAiJson(json, snap.PaperlessAi);
         }
+    }
+
+    /// <summary>
+    /// Days and hours from one day on, otherwise hours and minutes; the PC card uses the same
+    /// style.
+    /// </summary>
+    public static string FormatUptime(TimeSpan ts)
+    {
+        return ts.TotalDays >= 1
+            ? $"{(int)ts.TotalDays}d {ts.Hours}h"
+            : $"{ts.Hours}h {ts.Minutes}m";
     }
 
     /// <summary>
