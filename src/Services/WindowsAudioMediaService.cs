@@ -56,9 +56,9 @@ public class WindowsAudioMediaService
                 }
             }
 
-            if (enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Communications))
+            if (enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia))
             {
-                using var mic = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+                using var mic = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
                 snap.HasMic = true;
                 snap.MicMuted = mic.AudioEndpointVolume.Mute;
             }
@@ -97,7 +97,7 @@ public class WindowsAudioMediaService
 
     public bool ToggleMasterMute(out bool isMuted) => ToggleMute(DataFlow.Render, Role.Multimedia, out isMuted);
 
-    public bool ToggleMicMute(out bool isMuted) => ToggleMute(DataFlow.Capture, Role.Communications, out isMuted);
+    public bool ToggleMicMute(out bool isMuted) => ToggleMute(DataFlow.Capture, Role.Multimedia, out isMuted);
 
     /// <summary>
     /// Flips the mute flag of the default device for that direction; false when there is none.
