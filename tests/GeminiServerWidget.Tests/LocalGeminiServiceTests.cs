@@ -5,7 +5,6 @@
  * cache it leaves, and the CLI model in settings.json.
  */
 using System.Globalization;
-using System.Net;
 using System.Text.Json.Nodes;
 using GeminiServerWidget.Models;
 using GeminiServerWidget.Services;
@@ -114,23 +113,14 @@ public class LocalGeminiServiceTests : IDisposable
             }
         }.ToJsonString();
 
-        using var http = new HttpListener();
-        int port = SshServerFixture.FreePort();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        _ = Task.Run(async () =>
+        using var http = SshServerFixture.ServeHttp(async ctx =>
         {
-            while (http.IsListening)
-            {
-                var ctx = await http.GetContextAsync();
-                bool ok = ctx.Request.HttpMethod == "POST"
-                    && ctx.Request.Url!.AbsolutePath == "/exa.language_server_pb.LanguageServerService/GetUserStatus"
-                    && ctx.Request.Headers["x-codeium-csrf-token"] == "secret-token";
-                ctx.Response.StatusCode = ok ? 200 : 403;
-                if (ok) await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(userStatus));
-                ctx.Response.Close();
-            }
-        });
+            bool ok = ctx.Request.HttpMethod == "POST"
+                && ctx.Request.Url!.AbsolutePath == "/exa.language_server_pb.LanguageServerService/GetUserStatus"
+                && ctx.Request.Headers["x-codeium-csrf-token"] == "secret-token";
+            ctx.Response.StatusCode = ok ? 200 : 403;
+            if (ok) await ctx.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(userStatus));
+        }, out int port);
         string daemon = Directory.CreateDirectory(Path.Combine(_root, "antigravity-x", "daemon")).FullName;
         File.WriteAllText(Path.Combine(daemon, "1.json"), $$"""{ "httpPort": {{port}}, "csrfToken": "secret-token", "pid": {{Environment.ProcessId}} }""");
         Assert.True(_service.WriteActiveCliModel("Gemini 3 Pro (High)"));

@@ -98,6 +98,28 @@ public sealed class SshServerFixture : IDisposable
         return port;
     }
 
+    /// <summary>
+    /// Starts an HTTP listener on 127.0.0.1 and a free port that hands every request to respond
+    /// and then closes the response; stopping or disposing the listener ends the loop.
+    /// </summary>
+    public static HttpListener ServeHttp(Func<HttpListenerContext, Task> respond, out int port)
+    {
+        port = FreePort();
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = await http.GetContextAsync();
+                await respond(ctx);
+                ctx.Response.Close();
+            }
+        });
+        return http;
+    }
+
     private static void WaitForPort(int port)
     {
         for (int i = 0; i < 100; i++)

@@ -4,7 +4,6 @@
  * this machine's own; the containers come from the Docker stand-in in stubs/.
  */
 using System.Globalization;
-using System.Net;
 using System.Text.RegularExpressions;
 using GeminiServerWidget.Models;
 using GeminiServerWidget.Services;
@@ -36,19 +35,11 @@ public class VpsJobsTests
     [Fact]
     public async Task PollVps_ReadsHostFiguresContainersAndPing()
     {
-        using var http = new HttpListener();
-        int httpPort = SshServerFixture.FreePort();
-        http.Prefixes.Add($"http://127.0.0.1:{httpPort}/");
-        http.Start();
-        _ = Task.Run(async () =>
+        using var http = SshServerFixture.ServeHttp(ctx =>
         {
-            while (http.IsListening)
-            {
-                var ctx = await http.GetContextAsync();
-                ctx.Response.StatusCode = 204;
-                ctx.Response.Close();
-            }
-        });
+            ctx.Response.StatusCode = 204;
+            return Task.CompletedTask;
+        }, out int httpPort);
         string uptimeBefore = UptimeNow();
 
         var snap = await _service.PollVpsAsync(_ssh.Profile, $"http://127.0.0.1:{httpPort}/");
