@@ -1553,12 +1553,17 @@ namespace GeminiServerWidget
                 // so it is not set twice.
                 if (_uiInitialized)
                 {
-                    Width = Math.Clamp(_config.WindowWidth, MinWidth, 700);
-                    Height = Math.Clamp(_config.WindowHeight, MinHeight, SystemParameters.WorkArea.Height - 20);
-                    if (_config.WindowLeft >= 0)
+                    // The saved values are read first: each assignment below raises LocationChanged
+                    // or SizeChanged, and SaveGeometryDebounced would copy the docked geometry into
+                    // _config before the next line reads it.
+                    double width = _config.WindowWidth, height = _config.WindowHeight;
+                    double left = _config.WindowLeft, top = _config.WindowTop;
+                    Width = Math.Clamp(width, MinWidth, 700);
+                    Height = Math.Clamp(height, MinHeight, SystemParameters.WorkArea.Height - 20);
+                    if (left >= 0)
                     {
-                        Left = _config.WindowLeft;
-                        Top = _config.WindowTop;
+                        Left = left;
+                        Top = top;
                     }
                     else
                     {
