@@ -256,6 +256,8 @@ public sealed class AppBarDockManager : IDisposable
                 // leaving at least 160 px for other windows, with a floor of 320. A 1920 px work
                 // area keeps 615, while a 400 px work area gives min(615, max(320, 240)) = 320.
                 Unregister();
+                // Unregister set the edge to Floating; display-change reapplies still need it.
+                _currentEdge = edge;
                 var workArea = screen.WorkingArea;
                 int width = Math.Min(deviceDockWidth, Math.Max(320, workArea.Width - 160));
                 int x = edge == DockEdge.Left ? workArea.Left : workArea.Right - width;
@@ -273,9 +275,12 @@ public sealed class AppBarDockManager : IDisposable
 
     /// <summary>
     /// Can be called repeatedly. The flag is always cleared, even when ABM_REMOVE throws.
+    /// The edge goes back to Floating, so a display change does not dock a floating or hidden
+    /// window again.
     /// </summary>
     public void Unregister()
     {
+        _currentEdge = DockEdge.Floating;
         if (!_appBarRegistered || _hwnd == IntPtr.Zero)
         {
             _appBarRegistered = false;
