@@ -48,7 +48,9 @@ public class WindowsAudioMediaService
                 snap.ActiveOutputName = output.FriendlyName ?? "";
             }
 
-            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
+            // NAudio 3's collection holds the native device list until it is disposed.
+            using var devices = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active);
+            foreach (var device in devices)
             {
                 using (device)
                 {
