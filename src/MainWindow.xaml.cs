@@ -229,17 +229,18 @@ namespace GeminiServerWidget
             Width = Math.Clamp(_config.WindowWidth, MinWidth, 700);
             Height = Math.Clamp(_config.WindowHeight, MinHeight, SystemParameters.WorkArea.Height - 20);
 
-            // A negative WindowLeft means no saved position: the window goes to the top-right of
+            // A null WindowLeft means no saved position: the window goes to the top-right of
             // the work area with a 22 px inset, never closer than 16 px to the screen edge.
-            // Example: work area right 1920, width 420 gives Left = 1920 − 420 − 22 = 1478.
-            if (_config.WindowLeft < 0)
+            // Example: work area right 1920, width 420 gives Left = 1920 − 420 − 22 = 1478. A
+            // negative saved position, on a monitor left of the primary one, is restored as is.
+            if (_config.WindowLeft is not double savedLeft)
             {
                 Left = Math.Max(16, SystemParameters.WorkArea.Right - Width - 22);
                 Top = Math.Max(16, SystemParameters.WorkArea.Top + 22);
             }
             else
             {
-                Left = _config.WindowLeft;
+                Left = savedLeft;
                 Top = _config.WindowTop;
             }
 
@@ -1557,12 +1558,13 @@ namespace GeminiServerWidget
                     // or SizeChanged, and SaveGeometryDebounced would copy the docked geometry into
                     // _config before the next line reads it.
                     double width = _config.WindowWidth, height = _config.WindowHeight;
-                    double left = _config.WindowLeft, top = _config.WindowTop;
+                    double? left = _config.WindowLeft;
+                    double top = _config.WindowTop;
                     Width = Math.Clamp(width, MinWidth, 700);
                     Height = Math.Clamp(height, MinHeight, SystemParameters.WorkArea.Height - 20);
-                    if (left >= 0)
+                    if (left is double savedLeft)
                     {
-                        Left = left;
+                        Left = savedLeft;
                         Top = top;
                     }
                     else

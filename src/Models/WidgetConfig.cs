@@ -22,7 +22,8 @@ public class WidgetConfig
 {
     public string DashboardTitle { get; set; } = "DASH";
 
-    public double WindowLeft { get; set; } = -1;
+    /// <summary>Null means no saved position; any number, negative ones included, is kept.</summary>
+    public double? WindowLeft { get; set; }
     public double WindowTop { get; set; } = 40;
     public double WindowWidth { get; set; } = 400;
     public double WindowHeight { get; set; } = 820;
