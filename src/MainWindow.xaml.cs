@@ -1067,7 +1067,8 @@ namespace GeminiServerWidget
             {
                 _hasBaselineVpsState = true;
                 _lastVpsOnlineState = vps.IsOnline;
-                _diskAlertActive = vps.IsOnline && vps.DiskPercent >= _config.DiskAlertThresholdPercent;
+                // The same clamped threshold as the check below, so the baseline agrees with it.
+                _diskAlertActive = vps.IsOnline && vps.DiskPercent >= Math.Clamp(_config.DiskAlertThresholdPercent, 60, 98);
                 foreach (var c in vps.Containers.Where(c => !c.IsRunning || c.IsUnhealthy)) _alertedContainerIssues.Add(c.Name);
                 return;
             }
