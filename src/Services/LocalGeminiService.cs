@@ -317,7 +317,14 @@ public class LocalGeminiService
             snapshot.LanguageServerOnline = false;
             snapshot.QuotaCacheSavedAtUtc = cached.SavedAtUtc;
             snapshot.PlanTier = cached.PlanTier;
-            if (cached.AvailableModels.Count > 0) _knownCliModels = cached.AvailableModels;
+            // As with a live answer, the active model is prepended when the cached labels lack it.
+            if (cached.AvailableModels.Count > 0)
+            {
+                _knownCliModels = cached.AvailableModels;
+                if (!string.IsNullOrWhiteSpace(snapshot.ActiveCliModel) &&
+                    !_knownCliModels.Contains(snapshot.ActiveCliModel))
+                    _knownCliModels.Insert(0, snapshot.ActiveCliModel);
+            }
             snapshot.Quotas = ConvertBucketsForUi(cached.Buckets, liveData: false);
         }
     }
