@@ -178,7 +178,7 @@ public static class SshConfigDiscoveryService
             "echo '===HOST==='",
             "hostname 2>/dev/null || echo 'vps'",
             "echo '===OS==='",
-            "grep '^PRETTY_NAME=' /etc/os-release 2>/dev/null | head -n 1 | cut -d= -f2- | tr -d '\"' || uname -sr",
+            "{ grep '^PRETTY_NAME=' /etc/os-release 2>/dev/null || uname -sr; } | head -n 1 | cut -d= -f2- | tr -d '\"'",
             "echo '===MOUNTS==='",
             "df -h --output=target -x tmpfs -x devtmpfs -x overlay -x squashfs 2>/dev/null | tail -n +2 | grep '^/' | head -n 12 || echo '/'",
             "echo '===DOCKER_CHECK==='",
