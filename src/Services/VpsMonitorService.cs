@@ -85,7 +85,7 @@ public class VpsMonitorService
             "echo '===LOAD==='", "cat /proc/loadavg",
             "echo '===UPTIME==='", "cat /proc/uptime",
             "echo '===MEM==='", "grep -E '^(MemTotal|MemAvailable):' /proc/meminfo",
-            "echo '===DISK==='", $"df -BM '{mountDf}' 2>/dev/null | tail -n 1 || df -BM / | tail -n 1",
+            "echo '===DISK==='", $"{{ df -BM '{mountDf}' 2>/dev/null || df -BM /; }} | tail -n 1",
             "echo '===DOCKER==='", "docker ps -a --format '{{.Names}}|{{.State}}|{{.Status}}' 2>/dev/null || true"
         };
 
