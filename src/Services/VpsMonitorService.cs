@@ -259,8 +259,9 @@ public class VpsMonitorService
     public async Task<(bool Ok, string Output)> FetchDockerDiskUsageAsync(
         SshConnectionProfile profile, CancellationToken ct = default)
     {
-        // stderr is merged into stdout so the remote command's own errors show up in the output;
-        // exit 0 with blank output still counts as a failure below.
+        // stderr is merged into stdout so the remote command's own errors show up in the output,
+        // and a failure reports that output first; ssh's own stderr comes next. Exit 0 with blank
+        // output still counts as a failure below.
         string bashScript = "docker system df --format '{{.Type}}: {{.Size}} (frei: {{.Reclaimable}})' 2>&1\n";
 
         var (exit, stdout, stderr) = await ExecuteRawSshScriptAsync(
@@ -272,6 +273,7 @@ public class VpsMonitorService
         if (exit == 0 && !string.IsNullOrWhiteSpace(stdout))
             return (true, stdout.Trim());
         
+        if (!string.IsNullOrWhiteSpace(stdout)) return (false, stdout.Trim());
         return (false, string.IsNullOrWhiteSpace(stderr) ? "docker system df fehlgeschlagen" : stderr.Trim());
     }
 
@@ -298,6 +300,8 @@ public class VpsMonitorService
                 .LastOrDefault(l => l.Contains("reclaimed", StringComparison.OrdinalIgnoreCase)) ?? "Docker-Cache bereinigt";
             return (true, summary);
         }
+        // Docker's own error text sits in stdout through 2>&1; ssh's errors are in stderr.
+        if (!string.IsNullOrWhiteSpace(stdout)) return (false, stdout.Trim());
         return (false, string.IsNullOrWhiteSpace(stderr) ? $"Prune fehlgeschlagen ({exit})" : stderr.Trim());
     }
 
