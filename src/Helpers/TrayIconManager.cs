@@ -7,6 +7,7 @@
  */
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace GeminiServerWidget.Helpers
@@ -16,6 +17,7 @@ namespace GeminiServerWidget.Helpers
         private readonly NotifyIcon _notifyIcon;
         /// <summary>
         /// Drawn once in the constructor and disposed in Dispose together with the NotifyIcon.
+        /// It wraps a handle it does not own, so Dispose also destroys that handle.
         /// </summary>
         private readonly System.Drawing.Icon _generatedIcon;
         /// <summary>
@@ -172,7 +174,7 @@ namespace GeminiServerWidget.Helpers
             g.FillPolygon(neonBrush, points);
 
             // The bitmap and drawing objects are disposed on return. The returned Icon wraps an
-            // icon handle created from the bitmap.
+            // icon handle created from the bitmap without owning it; Dispose destroys the handle.
             return System.Drawing.Icon.FromHandle(bitmap.GetHicon());
         }
 
@@ -226,7 +228,11 @@ namespace GeminiServerWidget.Helpers
             // Hiding the icon first removes it from the notification area right away.
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
+            DestroyIcon(_generatedIcon.Handle);
             _generatedIcon.Dispose();
         }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyIcon(IntPtr hIcon);
     }
 }
