@@ -1063,12 +1063,13 @@ namespace GeminiServerWidget
         /// </summary>
         private void EvaluateVpsAlerts(VpsSnapshot vps)
         {
+            // The baseline and the disk check below share this clamped threshold.
+            var diskThreshold = Math.Clamp(_config.DiskAlertThresholdPercent, 60, 98);
             if (!_hasBaselineVpsState)
             {
                 _hasBaselineVpsState = true;
                 _lastVpsOnlineState = vps.IsOnline;
-                // The same clamped threshold as the check below, so the baseline agrees with it.
-                _diskAlertActive = vps.IsOnline && vps.DiskPercent >= Math.Clamp(_config.DiskAlertThresholdPercent, 60, 98);
+                _diskAlertActive = vps.IsOnline && vps.DiskPercent >= diskThreshold;
                 foreach (var c in vps.Containers.Where(c => !c.IsRunning || c.IsUnhealthy)) _alertedContainerIssues.Add(c.Name);
                 return;
             }
@@ -1097,7 +1098,6 @@ namespace GeminiServerWidget
             // Disk alert with 3-point hysteresis, threshold clamped to 60..98. Example with 90: 91
             // % alerts once, 88 % keeps it active, 86.9 % (under 87) clears it, and a later rise
             // to 90 % alerts again.
-            var diskThreshold = Math.Clamp(_config.DiskAlertThresholdPercent, 60, 98);
             if (vps.DiskPercent >= diskThreshold && !_diskAlertActive)
             {
                 _diskAlertActive = true;
