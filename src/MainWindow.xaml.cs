@@ -1124,8 +1124,8 @@ namespace GeminiServerWidget
                 {
                     if (_config.EnableNotifications)
                     {
-                        var bucket = vps.Containers.FirstOrDefault(c => c.Name.Equals(broken, StringComparison.OrdinalIgnoreCase));
-                        var label = bucket is not null ? $"{bucket.Name} ({bucket.State} · {bucket.StatusText})" : broken;
+                        var container = vps.Containers.FirstOrDefault(c => c.Name.Equals(broken, StringComparison.OrdinalIgnoreCase));
+                        var label = container is not null ? $"{container.Name} ({container.State} · {container.StatusText})" : broken;
                         _trayManager.ShowNotification("Docker Container Problem", label, false, true);
                         ShowToast("⚠ Container: " + label, isError: true);
                     }
@@ -1493,15 +1493,15 @@ namespace GeminiServerWidget
         {
             // Unlike the restart button, this Tag holds the whole container item, because the
             // action depends on its running state.
-            if (sender is not Button btn || btn.Tag is not DockerContainerItem bucket) return;
-            var action = bucket.IsRunning ? "stop" : "start";
+            if (sender is not Button btn || btn.Tag is not DockerContainerItem container) return;
+            var action = container.IsRunning ? "stop" : "start";
             // Stopping an infrastructure container needs a confirmation; starting, or stopping an
             // ordinary container, does not.
-            if (bucket.IsRunning && bucket.IsInfrastructure && MessageBox.Show("Möchtest du den Infrastruktur-Container '" + bucket.Name + "' wirklich stoppen?", "Container stoppen", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+            if (container.IsRunning && container.IsInfrastructure && MessageBox.Show("Möchtest du den Infrastruktur-Container '" + container.Name + "' wirklich stoppen?", "Container stoppen", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
             btn.IsEnabled = false;
-            ShowToast(bucket.Name + ": " + action + "...");
-            var (ok, result) = await _vpsService.ControlContainerAsync(_config.GetSshProfile(), bucket.Name, action);
+            ShowToast(container.Name + ": " + action + "...");
+            var (ok, result) = await _vpsService.ControlContainerAsync(_config.GetSshProfile(), container.Name, action);
             ShowToast(result, isError: !ok);
             btn.IsEnabled = true;
             await RefreshAllAsync();
