@@ -1371,8 +1371,8 @@ namespace GeminiServerWidget
             try 
             {
                 var profile = _config.GetSshProfile();
-                var (success1, usageReport) = await _vpsService.FetchDockerDiskUsageAsync(profile);
-                if (!success1)
+                var (usageOk, usageReport) = await _vpsService.FetchDockerDiskUsageAsync(profile);
+                if (!usageOk)
                 {
                     ShowToast(usageReport, isError: true);
                     return;
@@ -1385,11 +1385,11 @@ namespace GeminiServerWidget
                 if (confirm == MessageBoxResult.Yes)
                 {
                     ShowToast("Bereinige Docker-Cache...");
-                    var (success2, result2) = await _vpsService.PruneDockerAsync(profile);
-                    ShowToast(result2, isError: !success2);
+                    var (pruneOk, pruneMessage) = await _vpsService.PruneDockerAsync(profile);
+                    ShowToast(pruneMessage, isError: !pruneOk);
                     // Only the VPS part is refreshed; the local Gemini scan is unaffected by a
                     // prune.
-                    if (success2) await RefreshVpsAsync();
+                    if (pruneOk) await RefreshVpsAsync();
                 }
                 else
                 {
