@@ -1526,10 +1526,10 @@ namespace GeminiServerWidget
 
         private void PopulateMonitorChoices()
         {
-            // Each monitor tuple gives the device name (Item1), used as the button Tag and saved
-            // config value, and the display name (Item2), shown as the label.
+            // Each monitor tuple gives the device name, used as the button Tag and saved config
+            // value, and the display label, shown as the text.
             var monitors = AppBarDockManager.GetAvailableMonitors()
-                .Select(m => new MonitorChoiceItem { DeviceName = m.Item1, DisplayName = m.Item2 })
+                .Select(m => new MonitorChoiceItem { DeviceName = m.DeviceName, DisplayName = m.DisplayLabel })
                 .ToList();
             MonitorChoicesList.ItemsSource = monitors;
             // The saved device is matched case-insensitively; if it is gone, the first monitor is
