@@ -1327,7 +1327,7 @@ namespace GeminiServerWidget
         /// </summary>
         private async void OpenSetupWizardInteractive()
         {
-            var wizard = new SetupWizardWindow(_config, _vpsService, null!, 1);
+            var wizard = new SetupWizardWindow(_config, _vpsService);
             wizard.Owner = IsVisible ? this : null;
             var result = wizard.ShowDialog();
             if (result == true)
