@@ -220,8 +220,7 @@ public sealed class AppBarDockManager : IDisposable
                         hWnd = _hwnd,
                         uCallbackMessage = _appBarCallbackMsg
                     };
-                    uint regRes = SHAppBarMessage(ABM_NEW, ref abd);
-                    _appBarRegistered = regRes != 0;
+                    _appBarRegistered = SHAppBarMessage(ABM_NEW, ref abd) != 0;
                 }
                 // Proposes the full monitor bounds. ABM_QUERYPOS lets the shell shrink that
                 // rectangle around the taskbar and other app bars; the width is then cut from the
