@@ -225,28 +225,28 @@ public sealed class AppBarDockManager : IDisposable
                 // Proposes the full monitor bounds. ABM_QUERYPOS lets the shell shrink that
                 // rectangle around the taskbar and other app bars; the width is then cut from the
                 // chosen edge, and ABM_SETPOS reserves the result.
-                var abd2 = new APPBARDATA
+                var placement = new APPBARDATA
                 {
                     cbSize = Marshal.SizeOf<APPBARDATA>(),
                     hWnd = _hwnd,
                     uEdge = edge == DockEdge.Left ? (uint)ABE_LEFT : (uint)ABE_RIGHT,
                     rc = new RECT { Left = screen.Bounds.Left, Top = screen.Bounds.Top, Right = screen.Bounds.Right, Bottom = screen.Bounds.Bottom }
                 };
-                SHAppBarMessage(ABM_QUERYPOS, ref abd2);
+                SHAppBarMessage(ABM_QUERYPOS, ref placement);
                 // For example, on the right edge with rc.Right 1920 and a width of 615, Left
                 // becomes 1305.
                 if (edge == DockEdge.Left)
-                    abd2.rc.Right = abd2.rc.Left + deviceDockWidth;
+                    placement.rc.Right = placement.rc.Left + deviceDockWidth;
                 else
-                    abd2.rc.Left = abd2.rc.Right - deviceDockWidth;
-                SHAppBarMessage(ABM_SETPOS, ref abd2);
+                    placement.rc.Left = placement.rc.Right - deviceDockWidth;
+                SHAppBarMessage(ABM_SETPOS, ref placement);
 
                 // The window follows the rectangle as returned by ABM_SETPOS, because the shell
                 // may have adjusted it again; the size has floors of 200 by 300.
-                int x = abd2.rc.Left;
-                int y = abd2.rc.Top;
-                int width = Math.Max(200, abd2.rc.Right - abd2.rc.Left);
-                int height = Math.Max(300, abd2.rc.Bottom - abd2.rc.Top);
+                int x = placement.rc.Left;
+                int y = placement.rc.Top;
+                int width = Math.Max(200, placement.rc.Right - placement.rc.Left);
+                int height = Math.Max(300, placement.rc.Bottom - placement.rc.Top);
                 SetWindowPos(_hwnd, IntPtr.Zero, x, y, width, height, SWP_NOZORDER | SWP_NOACTIVATE);
             }
             else
