@@ -594,8 +594,7 @@ public partial class SetupWizardWindow : Window
         _workingConfig.Save();
         
         // Auto-Start setzen falls ausgewählt
-        if (WizardAutoStartCheck.IsChecked == true) DesktopWidgetInterop.SetAutoStart(true);
-        else DesktopWidgetInterop.SetAutoStart(false);
+        DesktopWidgetInterop.SetAutoStart(WizardAutoStartCheck.IsChecked == true);
 
         DialogResult = true;
         Close();
