@@ -645,8 +645,7 @@ namespace GeminiServerWidget
             // Activity status
             if (snap.LastTurnUtc.HasValue)
             {
-                var now = DateTimeOffset.UtcNow;
-                var delta = now - snap.LastTurnUtc.Value;
+                var delta = DateTimeOffset.UtcNow - snap.LastTurnUtc.Value;
                 var age = LocalGeminiService.FormatRelativeAge(snap.LastTurnUtc.Value);
                 // Chat count is added only when above zero, with singular for exactly one.
                 var chatInfo = snap.TodayActiveSessions > 0 ? $" · {snap.TodayActiveSessions} {(snap.TodayActiveSessions == 1 ? "Chat" : "Chats")} heute" : "";
