@@ -96,7 +96,7 @@ public class VpsMonitorService
             // Both bounds use local midnight: today, and six days earlier, so the week window
             // covers seven calendar days including today; they become Unix milliseconds to match
             // the numeric created_at column the query filters on.
-            var todayStart = DateTimeOffset.Now.Date;
+            var todayStart = DateTime.Now.Date;
             var weekStart = DateTime.Now.Date.AddDays(-6);
             long todayStartMs = ((DateTimeOffset)todayStart).ToUnixTimeMilliseconds();
             long weekStartMs = ((DateTimeOffset)weekStart).ToUnixTimeMilliseconds();
