@@ -815,8 +815,8 @@ public class LocalGeminiService
                     if (atEl.ValueKind == JsonValueKind.String &&
                         DateTimeOffset.TryParse(atEl.GetString(),
                             System.Globalization.CultureInfo.InvariantCulture,
-                            System.Globalization.DateTimeStyles.AssumeUniversal, out var ts2))
-                        ts = ts2.ToUniversalTime();
+                            System.Globalization.DateTimeStyles.AssumeUniversal, out var parsedTs))
+                        ts = parsedTs.ToUniversalTime();
                     else if (atEl.ValueKind == JsonValueKind.Number && atEl.TryGetInt64(out long epoch))
                         ts = epoch > 10_000_000_000L
                             ? DateTimeOffset.FromUnixTimeMilliseconds(epoch)

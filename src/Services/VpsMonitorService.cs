@@ -839,7 +839,7 @@ console.log(JSON.stringify(out));
                     // when the id is missing or not a number.
                     string title = entry.TryGetProperty("title", out var tit) ? (tit.GetString() ?? $"Dokument #{docId}") : $"Dokument #{docId}";
                     int tokens = entry.TryGetProperty("total_tokens", out var tt) && tt.ValueKind == JsonValueKind.Number ? tt.GetInt32() : 0;
-                    int dur = entry.TryGetProperty("duration_ms", out var dur2) && dur2.ValueKind == JsonValueKind.Number ? dur2.GetInt32() : 0;
+                    int dur = entry.TryGetProperty("duration_ms", out var durEl) && durEl.ValueKind == JsonValueKind.Number ? durEl.GetInt32() : 0;
                     long createdAt = entry.TryGetProperty("created_at", out var ca) && ca.ValueKind == JsonValueKind.Number ? ca.GetInt64() : 0;
 
                     string timeAgo = "";
