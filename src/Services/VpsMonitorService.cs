@@ -97,7 +97,7 @@ public class VpsMonitorService
             // covers seven calendar days including today; they become Unix milliseconds to match
             // the numeric created_at column the query filters on.
             var todayStart = DateTime.Now.Date;
-            var weekStart = DateTime.Now.Date.AddDays(-6);
+            var weekStart = todayStart.AddDays(-6);
             long todayStartMs = ((DateTimeOffset)todayStart).ToUnixTimeMilliseconds();
             long weekStartMs = ((DateTimeOffset)weekStart).ToUnixTimeMilliseconds();
 
